@@ -31,7 +31,7 @@ namespace NptSingle
         /// Expected lowercase hex SHA-256 of the whole embedded payload; EnsureCache compares it as
         /// an exact string against the output of Hash.
         /// </summary>
-        public const string PayloadHash = "7be7c6871909c1659b423b0f0647c3953d86f6cdfab93922398d0bf929d86f88";
+        public const string PayloadHash = "87b6af9dd8ef994a1bb6cb48439c9f2862b40244ea06ff916f467092eab55fd8";
 
         /// <summary>
         /// Hashes from the stream's current position to its end and leaves it there. The result is
