@@ -291,15 +291,15 @@ namespace NptSingle
                             // A missing resource yields a null stream, which EnsureCache rejects
                             // as unavailable.
                             using (Stream payload = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Npt.Bundle"))
-                                return Bundle.EnsureCache(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NovusProTool", "packages"), payload, Bundle.PayloadHash, delegate(int v)
+                                return Bundle.EnsureCache(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NovusProTool", "packages"), payload, Bundle.PayloadHash, delegate(int v)
                                 {
                                     // Progress arrives on the worker thread, so it is posted with
                                     // BeginInvoke; the guard skips updates once the window is
                                     // disposed or has no handle.
-                                    if (!splash.IsDisposed && splash.IsHandleCreated) splash.BeginInvoke((System.Action)delegate { bar.Style = System.Windows.Forms.ProgressBarStyle.Continuous; bar.Value = v; });
+                                    if (!splash.IsDisposed && splash.IsHandleCreated) splash.BeginInvoke((Action)delegate { bar.Style = System.Windows.Forms.ProgressBarStyle.Continuous; bar.Value = v; });
                                 });
                         });
-                        string program = System.IO.Path.Combine(target, "NovusProTool.exe");
+                        string program = Path.Combine(target, "NovusProTool.exe");
                         // The working directory is the cache folder, and UseShellExecute false
                         // starts the executable directly.
                         Process.Start(new ProcessStartInfo(program) { WorkingDirectory = target, UseShellExecute = false });
@@ -311,9 +311,9 @@ namespace NptSingle
                         {
                             // Each failure appends a UTC timestamp, the exception type and its
                             // message to a log next to the packages folder.
-                            string log = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NovusProTool", "launcher.log");
-                            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(log));
-                            System.IO.File.AppendAllText(log, DateTime.UtcNow.ToString("o") + " " + ex.GetType().Name + ": " + ex.Message + Environment.NewLine);
+                            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NovusProTool", "launcher.log");
+                            Directory.CreateDirectory(Path.GetDirectoryName(log));
+                            File.AppendAllText(log, DateTime.UtcNow.ToString("o") + " " + ex.GetType().Name + ": " + ex.Message + Environment.NewLine);
                         }
                         catch { }
                         // The dialog is owned by the splash window and includes the exception
